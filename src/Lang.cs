@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SeerSpectacles.Core;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Localization = global::Localization;
 
 namespace SeerSpectacles
 {

@@ -72,7 +72,7 @@ namespace SeerSpectacles.Core
         // A name matching a built-in or mod category returns that one. Any other key is put on
         // file once and every later beacon with that key shares it; its colour comes from the
         // beacon or else from the key, not from whichever beacon came first.
-        public static Category Named(string name, string title, string hex)
+        public static Category Named(string name, string title = null, string hex = null)
         {
             string key = RuleSpec.KeyOf(name);
             // Built-ins are listed from the start, so they skip Use.

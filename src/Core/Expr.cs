@@ -728,7 +728,7 @@ namespace SeerSpectacles.Core
             return c != null ? Convert.ChangeType(v, to, CultureInfo.InvariantCulture) : v;
         }
 
-        public static string Format(object v, string fmt)
+        public static string Format(object v, string fmt = null)
         {
             // null prints as empty text; without a format, formattable values print in the
             // invariant culture, so 1.5 is '1.5' on every locale.

@@ -87,7 +87,7 @@ internal static class Extensions
                 // A known mod's rule that names no assembly is looked up in that mod's own
                 // assembly.
                 if (string.IsNullOrEmpty(spec.Assembly)) spec.Assembly = mod.Assembly;
-                if (Add(mod.Name, spec, asm)) ok++;
+                if (Add(mod.Name, spec, asms.TryGetValue(spec.Assembly, out var own) ? own : asm)) ok++;
             }
             // A loaded mod with no rule read does not count as present.
             if (ok > 0) FoundMods.Add(mod.Assembly);

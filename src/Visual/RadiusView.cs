@@ -395,7 +395,7 @@ public class RadiusView : MonoBehaviour
             // non-negative, and +1 then % 1 wraps the hue into [0, 1).
             return Color.HSVToRGB((h + ((g.Id & 0x7fffffff) % 7 - 3) * 0.035f + 1f) % 1f, s, v);
         }
-        if (g.Cat != Category.Station) return c;
+        if (g.Cat != Category.Workshop) return c;
         // Station group ids are compared with stable hashes of piece names.
         int h32 = g.Id;
         if (h32 == "$piece_forge".GetStableHashCode()) return Color.Lerp(c, new Color(1.0f, 0.45f, 0.12f), 0.5f);
@@ -451,7 +451,7 @@ public class RadiusView : MonoBehaviour
     public int ProbeCount => _probe.Probes;
 
     /// Per category: regions, zones, stretches and vertices, for the watching line.
-    public Dictionary<Category, (int groups, int zones, int stretches, int vertices)> Stats()
+    public Dictionary<Category, (int g, int z, int p, int v)> Stats()
     {
         var map = new Dictionary<Category, (int, int, int, int)>();
         foreach (Group g in _groups.Values)
