@@ -56,9 +56,11 @@ public static class Program
         Crafting();
 
         Out("== Level2 set in the config manager");
+        string saved = Cfg.Levels[1].Value;
         Cfg.Levels[1].Value = "Forge 1 | Iron:3, Bronze:1";
         EngineHost.Step();
         Out("level 2: " + Materials(Recipe(), 2));
+        Cfg.Levels[1].Value = saved; // set back, so the next run starts from the file as it was
         Out("== glasses taken off");
         GameHost.Me.UnequipItem(GameHost.Me.m_trinketItem);
         EngineHost.Step();
@@ -71,7 +73,16 @@ public static class Program
     private static void PrintStats(RadiusView view)
     {
         foreach (var (cat, s) in view.Stats().OrderBy(kv => Categories.Index(kv.Key)))
-            Out($"{Lang.CategoryName(cat),-18} groups {s.g}, zones {s.z}, stretches {s.p}, vertices {s.v}");
+            Out($"{Lang.CategoryName(cat),-18} groups {s.g}, zones {s.z}, stretches {s.p}, vertices {s.v}, drawn in #{DrawnColour(view, cat)}");
+    }
+
+    // The colour of the first vertex of the category's first ribbon mesh, as the renderer gets it.
+    private static string DrawnColour(RadiusView view, Category cat)
+    {
+        foreach (Transform t in view.transform.Find("seer_lines"))
+            if (t.name.StartsWith($"seer_{cat}_") && t.GetComponent<MeshFilter>().sharedMesh.colors is { Length: > 0 } c)
+                return ColorUtility.ToHtmlStringRGB(c[0]);
+        return "------";
     }
 
     private static string StandingLine()
