@@ -3,7 +3,8 @@ namespace SeerSpectacles.Gameplay;
 /// The mods whose radii are read without their help: the assembly that shows the mod is
 /// loaded, and one rule (see RuleSpec) per kind of radius. The rules read the game's own
 /// pieces and creatures, picked by prefab name, and the values the mods keep in their ZDOs,
-/// so no type of the mods themselves is needed.
+/// so no type of the mods themselves is needed. Where a mod keeps no radius of its own in a ZDO,
+/// the rule gives a fixed one.
 internal static class KnownMods
 {
     public sealed class Mod
