@@ -70,12 +70,6 @@ public class MonoBehaviour : Behaviour
 
 public class YieldInstruction { }
 
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float Seconds;
-    public WaitForSeconds(float seconds) { Seconds = seconds; }
-}
-
 public sealed class WaitForSecondsRealtime : YieldInstruction
 {
     internal readonly float Seconds;
@@ -91,7 +85,6 @@ public sealed class Coroutine : YieldInstruction
     private readonly Stack<IEnumerator> _stack = new();
     internal bool Done;
     private int _frame;                 // frame of the last yield
-    private float _until = -1f;         // game time to wait for
     private float _untilReal = -1f;     // real time to wait for
     private bool _endOfFrame;
     private Coroutine _waitFor;
@@ -104,7 +97,6 @@ public sealed class Coroutine : YieldInstruction
         if (Done || _waitFor != null) return false;
         if (endOfFramePass) return _endOfFrame && Time.frameCount >= _frame;
         if (_endOfFrame || Time.frameCount <= _frame) return false;
-        if (_until >= 0f) return Time.time >= _until;
         if (_untilReal >= 0f) return Time.realtimeSinceStartup >= _untilReal;
         return true;
     }
@@ -112,7 +104,7 @@ public sealed class Coroutine : YieldInstruction
     /// Runs until the next yield that has to wait.
     internal void Run()
     {
-        _endOfFrame = false; _until = -1f; _untilReal = -1f;
+        _endOfFrame = false; _untilReal = -1f;
         while (!Done)
         {
             IEnumerator top = _stack.Peek();
@@ -134,8 +126,7 @@ public sealed class Coroutine : YieldInstruction
                 return;
             }
             _frame = Time.frameCount;
-            if (y is WaitForSeconds ws) _until = Time.time + ws.Seconds;
-            else if (y is WaitForSecondsRealtime wr) _untilReal = Time.realtimeSinceStartup + wr.Seconds;
+            if (y is WaitForSecondsRealtime wr) _untilReal = Time.realtimeSinceStartup + wr.Seconds;
             else if (y is WaitForEndOfFrame) _endOfFrame = true;
             return;
         }

@@ -68,7 +68,6 @@ public class Object
         if (sort == FindObjectsSortMode.InstanceID) found.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
         return found.ToArray();
     }
-    public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 
     public static T Instantiate<T>(T original) where T : Object
     {
