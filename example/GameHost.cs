@@ -27,6 +27,7 @@ public static class GameHost
         ("piece_shieldgenerator", "Shield generator", "Schildgenerator"), ("piece_demister", "Wisp torch", "Irrlichtfackel"),
         ("enemy_boar", "Boar", "Wildschwein"), ("prop_carrot", "Carrot", "Karotte"), ("piece_chestwood", "Chest", "Truhe"),
         ("item_trinket_bronzehealth", "Bronze trinket", "Bronze-Schmuck"),
+        ("piece_magetable", "Galdr table", "Galdrtisch"), ("piece_blackforge", "Black forge", "Schwarzschmiede"),
     };
 
     /// Step 1: the game's prefabs, its start screen and the chosen language.
@@ -39,7 +40,9 @@ public static class GameHost
         Child(trinket, "attach").AddComponent<BoxCollider>();
         Child(trinket, "attach_skin");
         foreach (var m in new[] { "Wood", "Resin", "LeatherScraps", "DeerHide", "Bronze", "GreydwarfEye", "TrollHide",
-                     "Iron", "Bloodbag", "Ooze", "Silver", "Crystal", "WolfPelt", "FreezeGland" })
+                     "Iron", "Bloodbag", "Ooze", "Silver", "Crystal", "WolfPelt", "FreezeGland", "BlackMetal", "LinenThread", "LoxPelt",
+                     "Needle", "Carapace", "Mandible", "Eitr", "FlametalNew", "AskHide", "CharredBone", "MorgenSinew",
+                     "CelestialFeather", "MooseHide" })
             NewItem(m, "$item_" + m.ToLowerInvariant(), ItemDrop.ItemData.ItemType.None);
 
         var workbench = NewPiece("piece_workbench", "$piece_workbench");
@@ -47,6 +50,11 @@ public static class GameHost
         bench.m_name = "$piece_workbench"; bench.m_rangeBuild = 20f;
         var forge = NewPiece("forge", "$piece_forge").AddComponent<CraftingStation>();
         forge.m_name = "$piece_forge"; forge.m_rangeBuild = 20f;
+        foreach (var (prefab, token) in new[] { ("piece_magetable", "$piece_magetable"), ("blackforge", "$piece_blackforge") })
+        {
+            var station = NewPiece(prefab, token).AddComponent<CraftingStation>();
+            station.m_name = token; station.m_rangeBuild = 20f;
+        }
         var ext = NewPiece("piece_workbench_ext1", "$piece_workbench_ext1").AddComponent<StationExtension>();
         ext.m_craftingStation = bench;
         var ward = NewPiece("guard_stone", "$piece_guardstone").AddComponent<PrivateArea>();
