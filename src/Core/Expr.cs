@@ -359,8 +359,8 @@ namespace SeerSpectacles.Core
                 // hold.
                 if (a is bool || b is bool)
                     return ToBool(a) == ToBool(b);
-                // Everything else compares as text, ignoring case.
-                return string.Equals(a.ToString(), b.ToString(), StringComparison.OrdinalIgnoreCase);
+                // Everything else compares as text in the invariant culture, ignoring case.
+                return string.Equals(Format(a), Format(b), StringComparison.OrdinalIgnoreCase);
             }
         }
 

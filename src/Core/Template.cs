@@ -52,11 +52,13 @@ namespace SeerSpectacles.Core
             return t;
         }
 
-        // The last ':' that is not half of a '::' starts the format.
+        // The last ':' that is not half of a '::' and not inside quoted text starts the format.
         static int LastFormatColon(string s)
         {
             for (int i = s.Length - 1; i >= 0; i--)
-                if (s[i] == ':' && (i == 0 || s[i - 1] != ':') && (i + 1 >= s.Length || s[i + 1] != ':'))
+                if (s[i] == '\'' || s[i] == '"')
+                    i = i > 0 ? s.LastIndexOf(s[i], i - 1) : i;
+                else if (s[i] == ':' && (i == 0 || s[i - 1] != ':') && (i + 1 >= s.Length || s[i + 1] != ':'))
                     return i;
             return -1;
         }

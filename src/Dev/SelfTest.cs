@@ -506,9 +506,8 @@ namespace SeerSpectacles.Dev
             {
                 Drawn(Category.Hourglass, "Hourglass reach");
                 var glass = view.ZonesOf(Category.Hourglass);
-                // The centre must sit over half a metre above the ground at the centre of the
-                // mods' spot, not the ground under the glass.
-                Check(glass.Count == 1 && glass[0].Shape == ZoneShape.Ball && glass[0].Center.Y > Ground(Mods).y + 0.5f,
+                // The centre must sit over half a metre above the ground under the glass.
+                Check(glass.Count == 1 && glass[0].Shape == ZoneShape.Ball && glass[0].Center.Y > Ground(Mods + new Vector3(-20, 0, -18)).y + 0.5f,
                     $"hourglass reach is a ball round the glass (y {(glass.Count > 0 ? glass[0].Center.Y : 0):0.00})");
             }
             else

@@ -82,10 +82,14 @@ namespace SeerSpectacles.Visual
                 // still hit.
                 float depth = roof - ground + 0.3f;
                 RaycastHit solid;
-                // First solid surface below head height; colliders that belong to a rigidbody are skipped.
-                if (Physics.Raycast(new Vector3(x, roof, z), Vector3.down, out solid, depth, _solidMask)
-                    && solid.collider.attachedRigidbody == null)
-                    floor = solid.point.y;
+                Vector3 from = new Vector3(x, roof, z);
+                // First solid surface below head height; colliders that belong to a rigidbody are
+                // skipped, and the search goes on below them.
+                while (Physics.Raycast(from, Vector3.down, out solid, depth - (roof - from.y), _solidMask))
+                {
+                    if (solid.collider.attachedRigidbody == null) { floor = solid.point.y; break; }
+                    from.y = solid.point.y - 0.01f;
+                }
             }
             // The result is never below the water level, so lines over water lie on its surface.
             return Mathf.Max(floor, water);

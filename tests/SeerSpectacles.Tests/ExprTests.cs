@@ -1,6 +1,7 @@
 // Expr and Template: the little language the rules of other mods are written in.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using SeerSpectacles.Core;
 using UnityEngine;
@@ -45,6 +46,7 @@ public class ExprTests
     [InlineData("!2 == 1", false)]                        // (!2) == 1, not !(2 == 1)
     [InlineData("n > 2.5 && n <= 3", true)]
     [InlineData("x == 1.5000001", true)]                  // numbers within 1e-6
+    [InlineData("x == '1.5'", true)]                      // a number meets text in the invariant culture
     [InlineData("kind == 'busy'", true)]                  // enum against text, any case
     [InlineData("kind == 1", true)]                       // enum against its value
     [InlineData("kind > Idle", true)]                     // the right side names a member of the enum
@@ -58,7 +60,11 @@ public class ExprTests
     [InlineData("none.name == null && pos.x == 1.5", true)]
     public void EvaluatesAgainstSelfAndHost(string text, bool expected)
     {
-        Assert.Equal(expected, Expr.Parse(text).Eval(new Thing(), H));
+        // On a machine whose culture writes a decimal comma.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Assert.Equal(expected, Expr.Parse(text).Eval(new Thing(), H)); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Theory]
