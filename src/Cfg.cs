@@ -174,13 +174,13 @@ namespace SeerSpectacles
         public static Color ColourOf(Category cat)
         {
             ConfigEntry<string> entry;
-            float a, b, d;
+            float r, g, b;
             // The configured text is parsed if the entry is bound, otherwise the default. Text
             // that fails to parse falls back on the default. The result of the second parse is not
             // checked, and alpha is always 1.
-            if (!Categories.TryParseHex(Colour.TryGetValue(cat, out entry) ? entry.Value : Categories.DefaultHex(cat), out a, out b, out d))
-                Categories.TryParseHex(Categories.DefaultHex(cat), out a, out b, out d);
-            return new Color(a, b, d, 1f);
+            if (!Categories.TryParseHex(Colour.TryGetValue(cat, out entry) ? entry.Value : Categories.DefaultHex(cat), out r, out g, out b))
+                Categories.TryParseHex(Categories.DefaultHex(cat), out r, out g, out b);
+            return new Color(r, g, b, 1f);
         }
 
         public static bool Shows(Category cat)

@@ -95,20 +95,20 @@ namespace SeerSpectacles.Core
                 int value = FirstCustom + Custom.Count;
                 if (value > 255)
                     value = 255;       // 192 distinct mod categories in one world: improbable, not impossible
-                CustomCategory e2 = new CustomCategory();
-                e2.Id = (Category)value;
-                e2.Key = key;
+                CustomCategory entry = new CustomCategory();
+                entry.Id = (Category)value;
+                entry.Key = key;
                 // A blank title falls back to the trimmed name.
-                e2.Title = string.IsNullOrWhiteSpace(title) ? name.Trim() : title.Trim();
+                entry.Title = string.IsNullOrWhiteSpace(title) ? name.Trim() : title.Trim();
                 float r, g, b;
                 // A valid hex is kept without spaces or a leading '#'; a missing or unparsable one
                 // becomes the key's hue.
-                e2.Hex = TryParseHex(hex, out r, out g, out b) ? hex.Trim().TrimStart('#') : HueFor(key);
-                if (Custom.ContainsKey(e2.Id))             // the clamped value is already taken: share it
-                    return e2.Id;
-                Custom[e2.Id] = e2;
-                Use(e2.Id);
-                return e2.Id;
+                entry.Hex = TryParseHex(hex, out r, out g, out b) ? hex.Trim().TrimStart('#') : HueFor(key);
+                if (Custom.ContainsKey(entry.Id))             // the clamped value is already taken: share it
+                    return entry.Id;
+                Custom[entry.Id] = entry;
+                Use(entry.Id);
+                return entry.Id;
             }
         }
 

@@ -181,8 +181,8 @@ namespace SeerSpectacles.Core
                         throw new FormatException("'" + n + "' is no number");
                     return new Literal(d);
                 }
-                Expr e2 = Chain();
-                Path path = e2 as Path;
+                Expr chain = Chain();
+                Path path = chain as Path;
                 // null, true and false are words only when they stand alone; followed by '.' or
                 // '(' they are member names.
                 if (path != null && path.IsBareName)
@@ -192,7 +192,7 @@ namespace SeerSpectacles.Core
                         case "true":  return new Literal(true);
                         case "false": return new Literal(false);
                     }
-                return e2;
+                return chain;
             }
 
             string Ident()

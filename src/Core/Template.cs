@@ -12,7 +12,7 @@ namespace SeerSpectacles.Core
         /// Each part is either literal text in Item1, or an expression in Item2 with its optional
         /// format in Item3.
         /// </summary>
-        readonly List<System.ValueTuple<string, Expr, string>> _parts = new List<System.ValueTuple<string, Expr, string>>();
+        readonly List<(string, Expr, string)> _parts = new List<(string, Expr, string)>();
 
         public static Template Parse(string s)
         {
@@ -24,11 +24,11 @@ namespace SeerSpectacles.Core
                 if (open < 0)
                 {
                     // A stray '}' is kept as typed.
-                    t._parts.Add(new System.ValueTuple<string, Expr, string>(s.Substring(i), null, null));
+                    t._parts.Add((s.Substring(i), null, null));
                     break;
                 }
                 if (open > i)
-                    t._parts.Add(new System.ValueTuple<string, Expr, string>(s.Substring(i, open - i), null, null));
+                    t._parts.Add((s.Substring(i, open - i), null, null));
 
                 // The first '}' closes the expression, so no '}' can appear inside one, not even
                 // in quotes.
@@ -46,7 +46,7 @@ namespace SeerSpectacles.Core
                     expr = expr.Substring(0, colon);
                 }
                 // Parse errors surface when the template is built, not when it is filled.
-                t._parts.Add(new System.ValueTuple<string, Expr, string>(null, Expr.Parse(expr), fmt));
+                t._parts.Add((null, Expr.Parse(expr), fmt));
                 i = close + 1;
             }
             return t;
@@ -66,7 +66,7 @@ namespace SeerSpectacles.Core
         public string Eval(object self, IExprHost host)
         {
             StringBuilder sb = new StringBuilder();
-            foreach (System.ValueTuple<string, Expr, string> p in _parts)
+            foreach ((string, Expr, string) p in _parts)
                 sb.Append(p.Item2 == null ? p.Item1 : Expr.Format(p.Item2.Eval(self, host), p.Item3));
             return sb.ToString();
         }
