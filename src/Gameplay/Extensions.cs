@@ -268,7 +268,7 @@ internal static class Extensions
         {
             // The start value of -999 makes the first call scan at once; between scans the same
             // finds are reused, so they can be up to two seconds old.
-            if (Time.time - _pieceScanAt >= 2f || Utils.DistanceXZ(viewer, _pieceScanFrom) >= 4f)
+            if (Time.time - _pieceScanAt >= Sources.PieceScanSeconds || Utils.DistanceXZ(viewer, _pieceScanFrom) >= 4f)
             {
                 _pieceScanAt = Time.time;
                 _pieceScanFrom = viewer;
@@ -336,8 +336,7 @@ internal static class Extensions
             if (r.Active is not null && !Expr.ToBool(r.Active.Eval(c, TheHost))) return;
 
             // A radius that is not a number skips the object without counting as an error.
-            if (Expr.TryNumber(r.Radius.Eval(c, TheHost), out var v)) { }
-            else return;
+            if (!Expr.TryNumber(r.Radius.Eval(c, TheHost), out var v)) return;
             var radius = (float)v;
             // Only 0.1 to 2000 is drawn; NaN fails the comparisons, so it is checked apart, and
             // infinity fails the upper bound.
@@ -365,7 +364,7 @@ internal static class Extensions
                     var sh = r.ShapeExpr.Eval(c, TheHost);
                     // "Ball" or "Sphere" in any case, or true, give a ball; anything else, null
                     // included, gives a column.
-                    shape = sh is string s && (s.Equals("Ball", StringComparison.OrdinalIgnoreCase) || s.Equals("Sphere", StringComparison.OrdinalIgnoreCase)) || sh is bool b2 && b2
+                    shape = sh is string s && (s.Equals("Ball", StringComparison.OrdinalIgnoreCase) || s.Equals("Sphere", StringComparison.OrdinalIgnoreCase)) || sh is bool ball && ball
                         ? ZoneShape.Ball : ZoneShape.Column;
                 }
             }

@@ -196,7 +196,7 @@ namespace SeerSpectacles.Gameplay
             try
             {
                 Parse();
-                var glasses = db.GetItemPrefab("RadiusGlasses");
+                var glasses = db.GetItemPrefab(SpectacleItem.PrefabName);
                 if (glasses == null) return;
                 for (var i = 0; i < Specs.Length; i++)
                 {

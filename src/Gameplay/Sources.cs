@@ -20,8 +20,8 @@ namespace SeerSpectacles.Gameplay
         // The turret and plant of each piece, looked up once, and whether a component is built.
         private static readonly Dictionary<Piece, (Turret Turret, Plant Plant)> PieceKinds =
             new Dictionary<Piece, (Turret, Plant)>();
-        private static readonly Dictionary<UnityEngine.Component, bool> Built =
-            new Dictionary<UnityEngine.Component, bool>();
+        private static readonly Dictionary<Component, bool> Built =
+            new Dictionary<Component, bool>();
         // The floor found under each spot, keyed by its position rounded to a quarter metre. The
         // positions are absolute world ones.
         private static readonly Dictionary<long, float> Floors = new Dictionary<long, float>();
@@ -62,7 +62,7 @@ namespace SeerSpectacles.Gameplay
                 foreach (var p in PieceKinds.Keys)
                     if (p == null) gone.Add(p);
                 foreach (var p in gone) PieceKinds.Remove(p);
-                var goneB = new List<UnityEngine.Component>();
+                var goneB = new List<Component>();
                 foreach (var c in Built.Keys)
                     if (c == null) goneB.Add(c);
                 foreach (var c in goneB) Built.Remove(c);
@@ -148,7 +148,7 @@ namespace SeerSpectacles.Gameplay
                 if (!InSight(p, ward.m_radius, viewer, sight)) continue;
                 bool on = ward.IsEnabled();
                 // Enabled wards are group 0 and disabled ones group 1.
-                Add(into, Category.Ward, on ? 0 : 1, p, ward.m_radius, ZoneShape.Ball, ward.m_name, faint: !on);
+                Add(into, Category.Ward, on ? 0 : WardOff, p, ward.m_radius, ZoneShape.Ball, ward.m_name, faint: !on);
             }
         }
 
@@ -165,7 +165,7 @@ namespace SeerSpectacles.Gameplay
                 if (!isBase && !warmth) continue;
                 if (!IsBuilt(area) || !Shape(area.GetComponent<Collider>(), out var c, out float r, out var shape)) continue;
                 // The extra metre covers the cosy reach that may be added below.
-                if (!InSight(c, r + 1f, viewer, sight)) continue;
+                if (!InSight(c, r + CozyReach, viewer, sight)) continue;
                 string owner = Owner(area);
                 if (isBase) Add(into, Category.Base, 0, c, r, shape, owner);
                 // A cosy area without heat still counts a little past its edge.

@@ -105,20 +105,20 @@ namespace SeerSpectacles.Gameplay
             if (!GUIManager.IsHeadless())
             {
                 // A headless build gets no model, but still gets the layer and the pickup box.
-                var body = Visual.SpectacleModel.Build(attach, false, GroundScale);
+                var body = SpectacleModel.Build(attach, false, GroundScale);
                 body.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
             }
-            SeerSpectacles.Visual.MeshKit.SetLayer(attach.gameObject, itemLayer);
+            MeshKit.SetLayer(attach.gameObject, itemLayer);
             // A flat box around the model to pick it up by.
-            var cell = attach.gameObject.AddComponent<BoxCollider>();
-            cell.size = new Vector3(0.36f, 0.06f, 0.30f);
-            cell.center = new Vector3(0f, 0f, -0.10f);
+            var box = attach.gameObject.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.36f, 0.06f, 0.30f);
+            box.center = new Vector3(0f, 0f, -0.10f);
             // The worn model, added after the removal loop above.
-            var doomed = new GameObject("attach_Helmet_attach");
-            doomed.transform.SetParent(go.transform, false);
-            if (!GUIManager.IsHeadless()) SeerSpectacles.Visual.SpectacleModel.Build(doomed.transform, true);
+            var worn = new GameObject("attach_Helmet_attach");
+            worn.transform.SetParent(go.transform, false);
+            if (!GUIManager.IsHeadless()) SpectacleModel.Build(worn.transform, true);
             // The worn model is left inactive on the prefab.
-            doomed.SetActive(false);
+            worn.SetActive(false);
         }
 
         private static Sprite RenderIcon(GameObject prefab)
