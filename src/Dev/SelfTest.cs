@@ -50,8 +50,8 @@ namespace SeerSpectacles.Dev
         // Call once at startup.
         public static void TryStart(GameObject host)
         {
-            var out_ = Environment.GetEnvironmentVariable("SEER_SELFTEST");
-            if (string.IsNullOrEmpty(out_))
+            var folder = Environment.GetEnvironmentVariable("SEER_SELFTEST");
+            if (string.IsNullOrEmpty(folder))
                 return;
 
             // Keep running while the window is not in focus.
@@ -89,7 +89,7 @@ namespace SeerSpectacles.Dev
             // AddComponent runs Awake at once but Start only later, so _out is set by the time
             // Start creates the folder.
             var t = host.AddComponent<SelfTest>();
-            t._out = out_;
+            t._out = folder;
         }
 
         // Switches per run:
@@ -911,8 +911,8 @@ namespace SeerSpectacles.Dev
             foreach (var c in Categories.All)
             {
                 // A missing category leaves all counts at zero.
-                stats.TryGetValue(c, out (int g, int z, int p, int v) s3);
-                Note($"{c}: groups {s3.g} zones {s3.z} stretches {s3.p} vertices {s3.v}");
+                stats.TryGetValue(c, out (int g, int z, int p, int v) s);
+                Note($"{c}: groups {s.g} zones {s.z} stretches {s.p} vertices {s.v}");
             }
 
             foreach (var c in new[] { Category.Workshop, Category.Ward, Category.Base, Category.Warmth,
@@ -960,11 +960,11 @@ namespace SeerSpectacles.Dev
             Check(demist.Count == 1 && Mathf.Abs(demist[0].Radius - 24f) < 0.01f,
                 $"wisp torch clears {(demist.Count > 0 ? demist[0].Radius : 0):0} m of mist (must be 24)");
 
-            var wls = view.ZonesOf(Category.Workshop);
+            var workshop = view.ZonesOf(Category.Workshop);
             // Four zones but two groups: the three workbenches share one group and the forge has
             // the other.
-            Check(wls.Count == 4,
-                $"workshop zones {wls.Count} (must be 4: three workbenches and a forge)");
+            Check(workshop.Count == 4,
+                $"workshop zones {workshop.Count} (must be 4: three workbenches and a forge)");
             Check(stats.TryGetValue(Category.Workshop, out var wst) && wst.g == 2,
                 $"workshop groups {wst.g} (must be 2: workbench, forge)");
 
@@ -976,15 +976,14 @@ namespace SeerSpectacles.Dev
 
             // The three 20 m workbench rings merged into one outline: two open stretches
             // and one closed rim.
-            var rings = wls.Where(z => Mathf.Abs(z.Radius - 20f) < 0.01f
+            var rings = workshop.Where(z => Mathf.Abs(z.Radius - 20f) < 0.01f
                                        && Vector3.Distance(new Vector3(z.Center.X, 0, z.Center.Z),
                                                new Vector3(_built["forge"].transform.position.x, 0,
                                                            _built["forge"].transform.position.z)) > 1f).ToList();
             // The outline is built over level ground, so the counts do not depend on the terrain.
-            var se = new FlatAt();
-            var lg = Outline.Build(rings, se, new OutlineSettings());
-            var open = lg.Count(l => !l.Closed);
-            var shut = lg.Count(l => l.Closed);
+            var lines = Outline.Build(rings, new FlatAt(), new OutlineSettings());
+            var open = lines.Count(l => !l.Closed);
+            var shut = lines.Count(l => l.Closed);
             Check(rings.Count == 3 && open == 2 && shut == 1,
                 $"bench outline: {open} open stretches + {shut} closed rim (must be 2 + 1)");
         }
@@ -1001,12 +1000,12 @@ namespace SeerSpectacles.Dev
             // there the near ward is about 24.2 m away and the far ward about 98.4 m, so level 1
             // sight must fall between those two distances and level 8 must reach past the second.
             var n8 = view.ZonesOf(Category.Ward).Count();
-            Check(n8 == 2, $"level 8 ({SeerSpectacles.Gameplay.Recipes.SightFor(8)} m) sees both wards ({n8})");
+            Check(n8 == 2, $"level 8 ({Recipes.SightFor(8)} m) sees both wards ({n8})");
 
             yield return StartCoroutine(SetLevel(1));
             var n1 = view.ZonesOf(Category.Ward).Count();
-            Check(n1 == 1, $"level 1 ({SeerSpectacles.Gameplay.Recipes.SightFor(1)} m) sees only the near ward ({n1})");
-            Check(Mathf.Approximately((float)view.Sight, SeerSpectacles.Gameplay.Recipes.SightFor(1)),
+            Check(n1 == 1, $"level 1 ({Recipes.SightFor(1)} m) sees only the near ward ({n1})");
+            Check(Mathf.Approximately(view.Sight, Recipes.SightFor(1)),
                 $"view sight {view.Sight} at level 1");
             yield return StartCoroutine(SetLevel(8));
         }
@@ -1208,9 +1207,9 @@ namespace SeerSpectacles.Dev
             var inv = _me.GetInventory();
             // Exactly the level-2 costs, plus one of each level-1 material; the known-recipe check
             // below depends on the level-1 materials having been seen.
-            foreach (var q in SeerSpectacles.Gameplay.Recipes.SpecFor(2).Costs)
+            foreach (var q in Recipes.SpecFor(2).Costs)
                 inv.AddItem(q.Item, q.Amount, 1, 0, 0L, "", false, false);
-            foreach (var q in SeerSpectacles.Gameplay.Recipes.SpecFor(1).Costs)
+            foreach (var q in Recipes.SpecFor(1).Costs)
                 inv.AddItem(q.Item, 1, 1, 0, 0L, "", false, false);
 
             yield return null;

@@ -35,8 +35,7 @@ namespace SeerSpectacles.Visual
                     n.Add(dir);
                 }
             }
-            int spans = full ? seg : seg;
-            for (int i = 0; i < spans; i++)
+            for (int i = 0; i < seg; i++)
             {
                 // On a closed ring the last span joins back to row 0.
                 int i2 = full ? (i + 1) % seg : i + 1;

@@ -86,7 +86,7 @@ public class RadiusView : MonoBehaviour
     private void Update()
     {
         Player p = Player.m_localPlayer;
-        ItemDrop.ItemData mine = Gameplay.SpectacleItem.Worn(p);
+        ItemDrop.ItemData mine = SpectacleItem.Worn(p);
         if (mine != null) Keys(p);
 
         if (mine == null || p.IsDead())
@@ -103,7 +103,7 @@ public class RadiusView : MonoBehaviour
         if (Root().activeSelf != !inMenu) Root().SetActive(!inMenu);
         if (inMenu) { UI.StandingLine.Hide(); return; }
         _shown = true;
-        Sight = Gameplay.Recipes.SightFor(mine.m_quality);
+        Sight = Recipes.SightFor(mine.m_quality);
 
         Vector3 viewer = p.transform.position;
 
@@ -120,7 +120,7 @@ public class RadiusView : MonoBehaviour
             // changed ground is picked up again.
             _clearProbeAt = Time.time + ProbeLifetime;
             _probe.Clear();
-            Gameplay.Sources.ClearFloors();
+            Sources.ClearFloors();
         }
         Rebuild(viewer);
         Visibility();
@@ -165,8 +165,7 @@ public class RadiusView : MonoBehaviour
             if (g.Stretches > 0 || g.Zones.Count > 0) present.Add(g.Cat);
 
         int i = mode < 0 ? -1 : Categories.Index((Category)mode);
-        var all = Categories.All;
-        List<Category> order = new(all);
+        List<Category> order = new(Categories.All);
         for (int n = i + 1; n < order.Count; n++)
             if (present.Contains(order[n])) return (int)order[n];
         return -1;
@@ -397,15 +396,14 @@ public class RadiusView : MonoBehaviour
         }
         if (g.Cat != Category.Workshop) return c;
         // Station group ids are compared with stable hashes of piece names.
-        int h32 = g.Id;
-        if (h32 == "$piece_forge".GetStableHashCode()) return Color.Lerp(c, new Color(1.0f, 0.45f, 0.12f), 0.5f);
-        if (h32 == "$piece_stonecutter".GetStableHashCode()) return Color.Lerp(c, Color.white, 0.5f);
-        if (h32 == "$piece_artisanstation".GetStableHashCode()) return Color.Lerp(c, new Color(0.75f, 0.55f, 0.30f), 0.55f);
-        if (h32 == "$piece_blackforge".GetStableHashCode()) return Color.Lerp(c, new Color(0.62f, 0.30f, 0.08f), 0.5f); // dark orange
-        if (h32 == "$piece_magetable".GetStableHashCode()) return Color.Lerp(c, new Color(1.0f, 0.96f, 0.55f), 0.55f); // pale yellow
-        if (h32 == "$piece_cauldron".GetStableHashCode()) return Color.Lerp(c, new Color(1.0f, 0.72f, 0.62f), 0.55f); // pale red
-        if (h32 == "$piece_preptable".GetStableHashCode()) return Color.Lerp(c, new Color(0.80f, 0.86f, 0.50f), 0.55f); // pale yellow-green
-        if (h32 == "$piece_meadcauldron".GetStableHashCode()) return Color.Lerp(c, new Color(0.90f, 0.55f, 0.30f), 0.55f); // pale orange
+        if (g.Id == "$piece_forge".GetStableHashCode()) return Color.Lerp(c, new Color(1.0f, 0.45f, 0.12f), 0.5f);
+        if (g.Id == "$piece_stonecutter".GetStableHashCode()) return Color.Lerp(c, Color.white, 0.5f);
+        if (g.Id == "$piece_artisanstation".GetStableHashCode()) return Color.Lerp(c, new Color(0.75f, 0.55f, 0.30f), 0.55f);
+        if (g.Id == "$piece_blackforge".GetStableHashCode()) return Color.Lerp(c, new Color(0.62f, 0.30f, 0.08f), 0.5f); // dark orange
+        if (g.Id == "$piece_magetable".GetStableHashCode()) return Color.Lerp(c, new Color(1.0f, 0.96f, 0.55f), 0.55f); // pale yellow
+        if (g.Id == "$piece_cauldron".GetStableHashCode()) return Color.Lerp(c, new Color(1.0f, 0.72f, 0.62f), 0.55f); // pale red
+        if (g.Id == "$piece_preptable".GetStableHashCode()) return Color.Lerp(c, new Color(0.80f, 0.86f, 0.50f), 0.55f); // pale yellow-green
+        if (g.Id == "$piece_meadcauldron".GetStableHashCode()) return Color.Lerp(c, new Color(0.90f, 0.55f, 0.30f), 0.55f); // pale orange
         return c;
     }
 

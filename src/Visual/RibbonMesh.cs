@@ -68,8 +68,7 @@ internal static class RibbonMesh
         for (int k = 0; k < count; k++)
         {
             int i = k % n;
-            V3 p0 = pl.Points[i];
-            Vector3 p = new Vector3(p0.X, p0.Y, p0.Z);
+            Vector3 p = P(pl, i);
             // Open ends clamp to their own point, so the end tangent uses a single neighbour.
             Vector3 prev = P(pl, pl.Closed ? (i - 1 + n) % n : Mathf.Max(0, i - 1));
             Vector3 next = P(pl, pl.Closed ? (i + 1) % n : Mathf.Min(n - 1, i + 1));
